@@ -1,0 +1,11 @@
+using EasyGame;
+
+namespace VELVADOR
+{
+    class AppSetting
+    {
+        public bool debugLog = true;
+        public string cacheControl = "";
+        public string accessControl = "*";
+    }
+}
