@@ -15,8 +15,8 @@ namespace VELVADOR
                 Exception ex = (Exception)e.ExceptionObject;
                 while (ex.InnerException != null)
                 {
-                    ex = ex.InnerException;
                     Log.Error("Error message: {0}\n\tCall Stack:{1}", ex.Message, ex.StackTrace);
+                    ex = ex.InnerException;
                 }
                 Log.Fatal("UnhandledException. Error message: {0}\n\tCall Stack:{1}\n\n", ex.Message, ex.StackTrace);
                 ctx.Exit();

@@ -37,7 +37,7 @@ namespace VELVADOR
             var urlList = host.Split(';');
             foreach (var url in urlList)
                 _holder.AddHostUrl(url);
-            _holder.AddMIMEType("mp3", "stream/octet");
+            _holder.AddMIMEType("mp3", "audio/mpeg");
             var setting = Configuration<AppSetting>.AppSettings;
             var cacheControl = setting.cacheControl;
             if (cacheControl != "")
@@ -96,6 +96,7 @@ namespace VELVADOR
                 catch (Exception ex)
                 {
                     Log.Error("proxy error: {0}\nstack trace:{1}", ex.Message, ex.StackTrace);
+                    ctx.SendHttpError(HttpStatusCode.BadGateway);
                 }
             });
 

@@ -120,11 +120,7 @@ namespace EasyGame
             _timers.Add(timer);
         }
 
-        public void Close()
-        {
-            _timers.ForEach(timer => timer.Dispose());
-            _writer?.Dispose();
-        }
+        public void Close() { }
     }
 
     public class WebServiceHolder
@@ -140,8 +136,8 @@ namespace EasyGame
             _handlers.Add(ctx =>
             {
                 string path = ctx.Request.Url.LocalPath;
-                string file = path.StartsWith(urlPath) ? Path.Combine(root, path.Substring(urlPath.Length)) : null;
-                if (!File.Exists(file))
+                string file = Path.Join(root, path.Substring(urlPath.Length));
+                if (path.Contains("..") || !File.Exists(file))
                     return false;
                 if (filter == null || !filter(file, ctx))
                 {
@@ -191,7 +187,6 @@ namespace EasyGame
         public static void SendHttpError(this HttpListenerContext ctx, HttpStatusCode code)
         {
             ctx.Response.StatusCode = (int)code;
-            ctx.Response.Close();
         }
     }
 }

@@ -63,7 +63,7 @@ public class ServiceTests
         HttpResponseMessage file = Get(url + "a.txt");
         Assert.Equal("max-age=60", file.Headers.CacheControl.ToString());
         Assert.Equal(new[] { "*" }, file.Headers.GetValues("Access-Control-Allow-Origin"));
-        Assert.Equal("stream/octet", Get(url + "b.mp3").Content.Headers.ContentType.MediaType);
+        Assert.Equal("audio/mpeg", Get(url + "b.mp3").Content.Headers.ContentType.MediaType);
         Assert.Equal(HttpStatusCode.NotFound, Get(url + "c.txt").StatusCode);
     }
 
@@ -75,6 +75,7 @@ public class ServiceTests
         Assert.Equal(HttpStatusCode.NoContent, Get(url + "proxy").StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, Get(url + "proxy?url=ftp://x/a.txt").StatusCode);
         Assert.Equal("hello", Get(url + "proxy?url=" + url + "a.txt").Content.ReadAsStringAsync().Result);
+        Assert.Equal(HttpStatusCode.BadGateway, Get(url + "proxy?url=" + url + "c.txt").StatusCode);
     }
 
     [Fact]
