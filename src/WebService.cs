@@ -34,8 +34,7 @@ namespace VELVADOR
 
             Log.Info("launch web server.... url: {0}", host);
             _holder = new WebServiceHolder();
-            var urlList = host.Split(';');
-            foreach (var url in urlList)
+            foreach (var url in host.Split(';'))
                 _holder.AddHostUrl(url);
             _holder.AddMIMEType("mp3", "audio/mpeg");
             var setting = Configuration<AppSetting>.AppSettings;
@@ -83,7 +82,7 @@ namespace VELVADOR
                             long byteRead = 0;
                             while (byteRead < totalBytes)
                             {
-                                int number = responseStream.Read(buffer, 0, 4096);
+                                int number = responseStream.Read(buffer, 0, buffer.Length);
                                 if (number <= 0)
                                     break;
                                 ctx.Response.OutputStream.Write(buffer, 0, number);
