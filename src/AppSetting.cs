@@ -1,5 +1,3 @@
-using EasyGame;
-
 namespace VELVADOR
 {
     class AppSetting
